@@ -2,7 +2,7 @@ using System;
 
 
 namespace Asynchrony.Net.Sockets {
-    internal static class IDisposableExtensions {
+    public static class IDisposableExtensions {
         /// <summary>
         /// Returns the exception instead of throwing it. Both a null target and a clean dispose
         /// give null.

@@ -1,4 +1,5 @@
 using System;
+using Asynchrony.Net.Sockets;
 using System.Net.Sockets;
 using System.Net;
 
@@ -29,7 +30,7 @@ namespace Ixrodor.Net
 			((AsyncSocketToken<AsyncClientSocket, AsyncSocketConnected>)args.UserToken).Clear();
 			args.UserToken = null;
 
-			Utility.DisposeWithoutException(args);
+			args.DisposeWithoutException();
 
 			Connected = null;
 			base.DisposeImpl();

@@ -1,4 +1,5 @@
 using System;
+using Asynchrony.Net.Sockets;
 using System.Net.Sockets;
 using System.Net;
 
@@ -28,7 +29,7 @@ namespace Ixrodor.Net
 			((AsyncSocketToken<AsyncServerSocket, AsyncSocketAccepted>)args.UserToken).Clear();
 			args.UserToken = null;
 
-			Utility.DisposeWithoutException(args);
+			args.DisposeWithoutException();
 
 			Accepted = null;
 			base.DisposeImpl();

@@ -1,4 +1,5 @@
 using System;
+using Asynchrony.Net.Sockets;
 using System.Net.Sockets;
 
 namespace Ixrodor.Net
@@ -9,7 +10,7 @@ namespace Ixrodor.Net
 	/// Base for the accept, connect and stream wrappers; equality and hashing follow the wrapped
 	/// Socket, so two wrappers over one Socket compare equal.
 	/// </summary>
-	public abstract class AsyncSocket : DisposableImpl
+	public abstract class AsyncSocket : AsyncSocketBase
 	{
 		// socketが null であることはない
 		protected readonly Socket socket;
@@ -51,7 +52,7 @@ namespace Ixrodor.Net
 		{
 			// Closed is cleared after the socket is disposed, so Dispose alone never raises
 			// Closed; only Close does.
-			Utility.DisposeWithoutException(this.socket);
+			this.socket.DisposeWithoutException();
 			this.Closed = null;
 		}
 

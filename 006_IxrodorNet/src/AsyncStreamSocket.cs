@@ -1,4 +1,5 @@
 using System;
+using Asynchrony.Net.Sockets;
 using System.Net.Sockets;
 using System.Net;
 using System.IO;
@@ -126,11 +127,11 @@ namespace Ixrodor.Net
 			s_args.UserToken = null;
 
 			// stream
-			Utility.DisposeWithoutException(this.stream);
+			this.stream.DisposeWithoutException();
 
 			// SAEA
-			Utility.DisposeWithoutException(r_args);
-			Utility.DisposeWithoutException(s_args);
+			r_args.DisposeWithoutException();
+			s_args.DisposeWithoutException();
 
 			this.Received = null;
 			this.Sent = null;
