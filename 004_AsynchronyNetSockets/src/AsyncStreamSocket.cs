@@ -72,8 +72,8 @@ namespace Asynchrony.Net.Sockets {
         public void DisconnectAsync(AsyncSocketDisconnected handler, object state) => InvokeDisconnectAsyncImpl(handler, state);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private void InvokeDisconnectAsyncImpl(AsyncSocketDisconnected handler, object state) {
-        }
+        private void InvokeDisconnectAsyncImpl(AsyncSocketDisconnected handler, object state) =>
+            disconnect.Invoke(null, handler, state);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         protected AsyncResult CompleteAsyncDisconnect() => disconnect.Complete();

@@ -91,6 +91,8 @@ namespace Ixrodor.Net
 				// The returned stream belongs to the handler; if the handler throws, both the
 				// stream and this client socket are closed.
 				var stream = new AsyncStreamSocket(connected, endpoint);
+				// The stream shares this socket, so finalizing this client must not close it.
+				GC.SuppressFinalize(this);
 				try {
 					handler(this, error, stream, state);
 				}

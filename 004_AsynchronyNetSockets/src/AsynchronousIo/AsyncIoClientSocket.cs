@@ -47,6 +47,8 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo
         {
             var token = (AsyncIoSocketToken<AsyncIoClientSocket, AsyncSocketConnected>)ar.AsyncState;
             var s = token.Socket;
+            token.Error = SocketError.Success;
+            token.Result = ar;
             s.CompleteAsyncConnect();
         }
 
