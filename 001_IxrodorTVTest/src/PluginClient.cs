@@ -99,9 +99,8 @@ namespace Ixrodor.TVTest
 			case PluginEvents.EVENT_STARTRECORD:
 			case PluginEvents.EVENT_RELAYRECORD:
 				var tsid = lparam.ToInt32() & (0xFFFF);
-				// The service id is left in the high half without shifting, so it compares only
-				// with values taken the same way.
-				var sid = lparam.ToInt32() & (int)(~0xFFFF);
+				// High 16 bits give the service id.
+				var sid = (int)((uint)lparam.ToInt32() >> 16);
 				// A zero LParam carries no channel, so the previous and current channels stay as
 				// they are.
 				if(tsid != 0 || sid != 0){
