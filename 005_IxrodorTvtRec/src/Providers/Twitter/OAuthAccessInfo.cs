@@ -1,0 +1,9 @@
+using System.Xml.Serialization;
+
+namespace Ixrodor.Providers.Twitter
+{
+    [XmlType]
+    public class OAuthAccessInfo
+    {
+    }
+}
