@@ -96,6 +96,52 @@ public class ActorTests
 		return done;
 	}
 
+	// Shared by both consumers: five tasks are drained after shutdown begins, a later one is missed.
+	static void DrainsThenMisses(AsyncWorker consumer, Func<int, bool> processAsync, List<int> processed, List<int> missed)
+	{
+		var done = Completion(consumer);
+		consumer.PrepareAndStartOrError();
+		for (int i = 0; i < 5; i++)
+			Assert.True(processAsync(i));
+
+		consumer.ShutdownAsync();
+		Assert.False(processAsync(99));
+		Assert.True(done.Wait(Wait));
+
+		Assert.Equal(new[] { 0, 1, 2, 3, 4 }, processed);
+		Assert.Equal(new[] { 99 }, missed);
+	}
+
+	// The first call asks for the next one 100 ms later, the others an hour later.
+	static TimeSpan Called(BlockingCollection<DateTime> calls, ref int count)
+	{
+		calls.Add(DateTime.UtcNow);
+		return count++ == 0 ? TimeSpan.FromMilliseconds(100) : TimeSpan.FromHours(1);
+	}
+
+	// Shared by both maintainers.
+	static void RunsAtTheReturnedIntervalAndAtOnceOnRequest(AsyncWorker maintainer, BlockingCollection<DateTime> calls, Action request)
+	{
+		var done = Completion(maintainer);
+		maintainer.PrepareAndStartOrError();
+
+		DateTime first, second, third;
+		Assert.True(calls.TryTake(out first, Wait));
+		Assert.True(calls.TryTake(out second, Wait));
+		Assert.InRange((second - first).TotalMilliseconds, 50, 1000);
+		Assert.False(calls.TryTake(out third, 500));
+
+		var requested = DateTime.UtcNow;
+		request();
+		Assert.True(calls.TryTake(out third, Wait));
+		Assert.InRange((third - requested).TotalMilliseconds, 0, 500);
+
+		maintainer.ShutdownAsync();
+		Assert.True(done.Wait(Wait));
+	}
+
+	static bool OnOwnBackgroundThread => Thread.CurrentThread.IsBackground && !Thread.CurrentThread.IsThreadPoolThread;
+
 	class SlowConsumer : Consumer<int>
 	{
 		public readonly List<int> Processed = new List<int>();
@@ -103,7 +149,7 @@ public class ActorTests
 		public bool OnBackgroundThread;
 		protected override void ProcessTask(int task)
 		{
-			OnBackgroundThread = Thread.CurrentThread.IsBackground && !Thread.CurrentThread.IsThreadPoolThread;
+			OnBackgroundThread = OnOwnBackgroundThread;
 			Thread.Sleep(20);
 			Processed.Add(task);
 		}
@@ -114,17 +160,7 @@ public class ActorTests
 	public void ConsumerDrainsItsQueueThenHandsLateTasksToProcessMissedTask()
 	{
 		var consumer = new SlowConsumer();
-		var done = Completion(consumer);
-		consumer.PrepareAndStartOrError();
-		for (int i = 0; i < 5; i++)
-			Assert.True(consumer.ProcessAsync(i));
-
-		consumer.ShutdownAsync();
-		Assert.False(consumer.ProcessAsync(99));
-		Assert.True(done.Wait(Wait));
-
-		Assert.Equal(new[] { 0, 1, 2, 3, 4 }, consumer.Processed);
-		Assert.Equal(new[] { 99 }, consumer.Missed);
+		DrainsThenMisses(consumer, consumer.ProcessAsync, consumer.Processed, consumer.Missed);
 		Assert.True(consumer.OnBackgroundThread);
 	}
 
@@ -136,7 +172,7 @@ public class ActorTests
 		protected override string RetrievePacket() => packets.Count > 0 ? packets.Dequeue() : null;
 		protected override void DispatchPacket(string packet)
 		{
-			OnBackgroundThread = Thread.CurrentThread.IsBackground && !Thread.CurrentThread.IsThreadPoolThread;
+			OnBackgroundThread = OnOwnBackgroundThread;
 			Dispatched.Add(packet);
 		}
 		protected override void RequestShutdown() { }
@@ -162,11 +198,8 @@ public class ActorTests
 		public bool OnBackgroundThread;
 		protected override TimeSpan? Maintain()
 		{
-			OnBackgroundThread = Thread.CurrentThread.IsBackground && !Thread.CurrentThread.IsThreadPoolThread;
-			// The first call asks for the next one 100 ms later, the others an hour later.
-			var next = count++ == 0 ? TimeSpan.FromMilliseconds(100) : TimeSpan.FromHours(1);
-			Calls.Add(DateTime.UtcNow);
-			return next;
+			OnBackgroundThread = OnOwnBackgroundThread;
+			return Called(Calls, ref count);
 		}
 	}
 
@@ -174,23 +207,8 @@ public class ActorTests
 	public void MaintainerRunsAtTheReturnedIntervalAndAtOnceOnRequest()
 	{
 		var maintainer = new CountingMaintainer();
-		var done = Completion(maintainer);
-		maintainer.PrepareAndStartOrError();
-
-		DateTime first, second, third;
-		Assert.True(maintainer.Calls.TryTake(out first, Wait));
-		Assert.True(maintainer.Calls.TryTake(out second, Wait));
-		Assert.InRange((second - first).TotalMilliseconds, 50, 1000);
-		Assert.False(maintainer.Calls.TryTake(out third, 500));
-
-		var requested = DateTime.UtcNow;
-		maintainer.RequestMaintaining();
-		Assert.True(maintainer.Calls.TryTake(out third, Wait));
-		Assert.InRange((third - requested).TotalMilliseconds, 0, 500);
+		RunsAtTheReturnedIntervalAndAtOnceOnRequest(maintainer, maintainer.Calls, maintainer.RequestMaintaining);
 		Assert.True(maintainer.OnBackgroundThread);
-
-		maintainer.ShutdownAsync();
-		Assert.True(done.Wait(Wait));
 	}
 
 	class PoolConsumer : ThreadPoolConsumer<int>
@@ -212,17 +230,7 @@ public class ActorTests
 	public void ThreadPoolConsumerDrainsOnPoolThreads()
 	{
 		var consumer = new PoolConsumer();
-		var done = Completion(consumer);
-		consumer.PrepareAndStartOrError();
-		for (int i = 0; i < 5; i++)
-			Assert.True(consumer.ProcessAsync(i));
-
-		consumer.ShutdownAsync();
-		Assert.False(consumer.ProcessAsync(99));
-		Assert.True(done.Wait(Wait));
-
-		Assert.Equal(new[] { 0, 1, 2, 3, 4 }, consumer.Processed);
-		Assert.Equal(new[] { 99 }, consumer.Missed);
+		DrainsThenMisses(consumer, consumer.ProcessAsync, consumer.Processed, consumer.Missed);
 		Assert.True(consumer.OnPoolThread);
 	}
 
@@ -234,10 +242,7 @@ public class ActorTests
 		protected override TimeSpan Maintain()
 		{
 			OnPoolThread = Thread.CurrentThread.IsThreadPoolThread;
-			// The first call asks for the next one 100 ms later, the others an hour later.
-			var next = count++ == 0 ? TimeSpan.FromMilliseconds(100) : TimeSpan.FromHours(1);
-			Calls.Add(DateTime.UtcNow);
-			return next;
+			return Called(Calls, ref count);
 		}
 	}
 
@@ -245,23 +250,8 @@ public class ActorTests
 	public void ThreadPoolMaintainerRunsAtTheReturnedIntervalAndAtOnceOnRequest()
 	{
 		var maintainer = new PoolMaintainer();
-		var done = Completion(maintainer);
-		maintainer.PrepareAndStartOrError();
-
-		DateTime first, second, third;
-		Assert.True(maintainer.Calls.TryTake(out first, Wait));
-		Assert.True(maintainer.Calls.TryTake(out second, Wait));
-		Assert.InRange((second - first).TotalMilliseconds, 50, 1000);
-		Assert.False(maintainer.Calls.TryTake(out third, 500));
-
-		var requested = DateTime.UtcNow;
-		maintainer.RequestMaintaining();
-		Assert.True(maintainer.Calls.TryTake(out third, Wait));
-		Assert.InRange((third - requested).TotalMilliseconds, 0, 500);
+		RunsAtTheReturnedIntervalAndAtOnceOnRequest(maintainer, maintainer.Calls, maintainer.RequestMaintaining);
 		Assert.True(maintainer.OnPoolThread);
-
-		maintainer.ShutdownAsync();
-		Assert.True(done.Wait(Wait));
 	}
 }
 

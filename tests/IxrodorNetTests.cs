@@ -8,27 +8,10 @@ using Xunit;
 
 public class IxrodorNetTests
 {
-	static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-
-	static T Await<T>(TaskCompletionSource<T> source)
-	{
-		Assert.True(source.Task.Wait(Wait), "timed out");
-		return source.Task.Result;
-	}
-
-	static IPEndPoint FreeEndPoint()
-	{
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		var endpoint = (IPEndPoint)listener.LocalEndpoint;
-		listener.Stop();
-		return endpoint;
-	}
-
 	// Returns the server side and the client side of one connection.
 	static (AsyncStreamSocket, AsyncStreamSocket) Connect()
 	{
-		var endpoint = FreeEndPoint();
+		var endpoint = SocketTests.FreeEndPoint();
 		var server = new AsyncServerSocket();
 		server.Bind(endpoint);
 		server.Listen();
@@ -39,14 +22,14 @@ public class IxrodorNetTests
 			Assert.Equal(SocketError.Success, error);
 			connected.SetResult(stream);
 		});
-		return (Await(accepted), Await(connected));
+		return (SocketTests.Await(accepted), SocketTests.Await(connected));
 	}
 
 	static void Send(AsyncStreamSocket socket, params byte[] data)
 	{
 		var sent = new TaskCompletionSource<SocketError>();
 		socket.SendAsync(data, 0, data.Length, (s, error, state) => sent.SetResult(error), null);
-		Assert.Equal(SocketError.Success, Await(sent));
+		Assert.Equal(SocketError.Success, SocketTests.Await(sent));
 	}
 
 	[Fact]
@@ -61,21 +44,21 @@ public class IxrodorNetTests
 		Send(client, 1, 2, 3);
 		Assert.False(sized.Task.Wait(200));
 		Send(client, 4, 5, 6);
-		Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, Await(sized));
+		Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, SocketTests.Await(sized));
 
 		var unsized = new TaskCompletionSource<byte[]>();
 		server.ReceiveAsync((s, error, buffer, size, state) => unsized.SetResult(buffer.Take(size).ToArray()), "state");
 		Send(client, 9, 8);
-		Assert.Equal(new byte[] { 9, 8 }, Await(unsized));
+		Assert.Equal(new byte[] { 9, 8 }, SocketTests.Await(unsized));
 
 		var disconnected = new TaskCompletionSource<SocketError>();
 		client.DisconnectAsync((s, error) => disconnected.SetResult(error));
-		Assert.Equal(SocketError.Success, Await(disconnected));
+		Assert.Equal(SocketError.Success, SocketTests.Await(disconnected));
 
 		var closed = new TaskCompletionSource<AsyncSocket>();
 		server.Closed = s => closed.TrySetResult(s);
 		server.Close();
-		Assert.Same(server, Await(closed));
+		Assert.Same(server, SocketTests.Await(closed));
 		server.Dispose();
 		client.CloseAndDispose();
 	}
@@ -87,12 +70,12 @@ public class IxrodorNetTests
 		var closed = new TaskCompletionSource<bool>();
 		var result = new TaskCompletionSource<SocketError>();
 		client.Closed = s => closed.TrySetResult(true);
-		client.ConnectAsync(FreeEndPoint(), (s, error, stream, state) => {
+		client.ConnectAsync(SocketTests.FreeEndPoint(), (s, error, stream, state) => {
 			Assert.Null(stream);
 			result.SetResult(error);
 		});
-		Assert.Equal(SocketError.ConnectionRefused, Await(result));
-		Assert.True(Await(closed));
+		Assert.Equal(SocketError.ConnectionRefused, SocketTests.Await(result));
+		Assert.True(SocketTests.Await(closed));
 	}
 
 	[Fact]
@@ -103,7 +86,7 @@ public class IxrodorNetTests
 		server.Closed = s => closed.TrySetResult(true);
 		server.ReceiveAsync((s, error, buffer, size, state) => throw new FormatException());
 		Send(client, 7);
-		Assert.True(Await(closed));
+		Assert.True(SocketTests.Await(closed));
 		client.CloseAndDispose();
 	}
 }

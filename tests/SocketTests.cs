@@ -16,19 +16,19 @@ public class SocketTests
 {
 	static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
-	static T Await<T>(TaskCompletionSource<T> source)
+	internal static T Await<T>(TaskCompletionSource<T> source)
 	{
 		Assert.True(source.Task.Wait(Wait), "timed out");
 		return source.Task.Result;
 	}
 
-	static int FreePort()
+	internal static IPEndPoint FreeEndPoint()
 	{
 		var listener = new TcpListener(IPAddress.Loopback, 0);
 		listener.Start();
-		var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		var endpoint = (IPEndPoint)listener.LocalEndpoint;
 		listener.Stop();
-		return port;
+		return endpoint;
 	}
 
 	internal static (AsyncServerSocket, AsyncClientSocket) Create(string model)
@@ -45,7 +45,7 @@ public class SocketTests
 	internal static (AsyncStreamSocket, AsyncStreamSocket) Connect(string model)
 	{
 		var (server, client) = Create(model);
-		var endpoint = new IPEndPoint(IPAddress.Loopback, FreePort());
+		var endpoint = FreeEndPoint();
 		server.Bind(endpoint);
 		server.Listen();
 		var accepted = new TaskCompletionSource<AsyncStreamSocket>();
