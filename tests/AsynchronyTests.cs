@@ -55,8 +55,11 @@ public class AsyncWorkerTests
 		Assert.Equal(1, worker.Destroyed);
 	}
 
-	[Fact]
-	public void InnerWorkersShutDownWithTheOuterAndHoldItsCompletion()
+	// The outer worker is shut down, or finishes on its own without ShutdownAsync.
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void InnerWorkersShutDownWithTheOuterAndHoldItsCompletion(bool finishesOnItsOwn)
 	{
 		var outer = new Worker();
 		var inner = new Worker(deferred: true);
@@ -66,7 +69,10 @@ public class AsyncWorkerTests
 		Assert.True(outer.PrepareAndStartOrDestroy());
 		Assert.Equal(1, inner.Started);
 
-		outer.ShutdownAsync();
+		if (finishesOnItsOwn)
+			outer.Finish();
+		else
+			outer.ShutdownAsync();
 		Assert.True(inner.IsShutdownInitiated);
 		Assert.False(completed);
 
@@ -211,6 +217,34 @@ public class ActorTests
 		Assert.True(maintainer.OnBackgroundThread);
 	}
 
+	class NegativeMaintainer : Maintainer
+	{
+		int count;
+		public readonly BlockingCollection<DateTime> Calls = new BlockingCollection<DateTime>();
+		protected override TimeSpan? Maintain()
+		{
+			Calls.Add(DateTime.UtcNow);
+			return count++ == 0 ? TimeSpan.FromSeconds(-5) : TimeSpan.FromHours(1);
+		}
+	}
+
+	[Fact]
+	public void MaintainerTakesANegativeIntervalAsAtOnce()
+	{
+		var maintainer = new NegativeMaintainer();
+		var done = Completion(maintainer);
+		maintainer.PrepareAndStartOrError();
+
+		DateTime first, second;
+		Assert.True(maintainer.Calls.TryTake(out first, Wait));
+		Assert.True(maintainer.Calls.TryTake(out second, Wait));
+		Assert.InRange((second - first).TotalMilliseconds, 0, 500);
+		Assert.False(maintainer.IsShutdownInitiated);
+
+		maintainer.ShutdownAsync();
+		Assert.True(done.Wait(Wait));
+	}
+
 	class PoolConsumer : ThreadPoolConsumer<int>
 	{
 		public readonly List<int> Processed = new List<int>();
@@ -234,6 +268,26 @@ public class ActorTests
 		Assert.True(consumer.OnPoolThread);
 	}
 
+	class ThrowingPoolConsumer : ThreadPoolConsumer<int>
+	{
+		public readonly List<int> Missed = new List<int>();
+		protected override void ProcessTask(int task) => throw new FormatException();
+		protected override void ProcessMissedTask(int task) => Missed.Add(task);
+	}
+
+	[Fact]
+	public void ThreadPoolConsumerFinishesWhenItsExceptionHandlerStopsIt()
+	{
+		var consumer = new ThrowingPoolConsumer();
+		var done = Completion(consumer);
+		consumer.PrepareAndStartOrError();
+
+		Assert.True(consumer.ProcessAsync(1));
+		Assert.True(done.Wait(Wait));
+		Assert.False(consumer.ProcessAsync(2));
+		Assert.Equal(new[] { 2 }, consumer.Missed);
+	}
+
 	class PoolMaintainer : ThreadPoolMaintainer
 	{
 		int count;
@@ -252,6 +306,37 @@ public class ActorTests
 		var maintainer = new PoolMaintainer();
 		RunsAtTheReturnedIntervalAndAtOnceOnRequest(maintainer, maintainer.Calls, maintainer.RequestMaintaining);
 		Assert.True(maintainer.OnPoolThread);
+	}
+
+	class SlowPoolMaintainer : ThreadPoolMaintainer
+	{
+		int running;
+		public int MostRunning;
+		public readonly BlockingCollection<int> Calls = new BlockingCollection<int>();
+		protected override TimeSpan Maintain()
+		{
+			MostRunning = Math.Max(MostRunning, Interlocked.Increment(ref running));
+			Calls.Add(0);
+			Thread.Sleep(300);
+			Interlocked.Decrement(ref running);
+			return TimeSpan.FromHours(1);
+		}
+	}
+
+	[Fact]
+	public void ThreadPoolMaintainerRunsARequestMadeDuringMaintainAfterIt()
+	{
+		var maintainer = new SlowPoolMaintainer();
+		var done = Completion(maintainer);
+		maintainer.PrepareAndStartOrError();
+
+		Assert.True(maintainer.Calls.TryTake(out _, Wait));
+		maintainer.RequestMaintaining();
+		Assert.True(maintainer.Calls.TryTake(out _, Wait));
+		Assert.Equal(1, maintainer.MostRunning);
+
+		maintainer.ShutdownAsync();
+		Assert.True(done.Wait(Wait));
 	}
 }
 

@@ -81,15 +81,12 @@ namespace Asynchrony.Threading
                 {
                     try
                     {
-                        queue.Enqueue(task);
-
                         // An active callback will pick up this task, so a second callback is not
-                        // queued.
-                        if (invoking)
-                            return true;
-
-                        if (ThreadPool.QueueUserWorkItem(callback))
+                        // queued. A new callback waits for this lock, so the task is enqueued only
+                        // once the callback is queued, and a failed queueing leaves it out.
+                        if (invoking || ThreadPool.QueueUserWorkItem(callback))
                         {
+                            queue.Enqueue(task);
                             invoking = true;
                             return true;
                         }
@@ -124,21 +121,25 @@ namespace Asynchrony.Threading
                 {
                     try
                     {
-                        // A false result stops this callback, but invoking stays true, so later
-                        // enqueues do not start a new callback.
+                        // A false result stops the consumer, as in Consumer: it finishes below, and
+                        // later tasks go to ProcessMissedTask.
                         if (!ProcessConsumerException(task, ex))
+                        {
+                            shutdownRequested = true;
                             break;
+                        }
                     }
                     catch (Exception ex2)
                     {
                         Console.WriteLine("{2}.ProcessConsumerException Occurs An Exception: {0}\nOriginal Exception: {1}", ex2, ex, WorkerName);
+                        shutdownRequested = true;
                         break;
                     }
                 }
             }
 
-            // Set only when the queue was found empty after shutdown, so ShutdownProcessing runs
-            // after every queued task has been handled.
+            // Set when the queue was found empty after shutdown, so ShutdownProcessing runs after
+            // every queued task has been handled, or when the consumer stops on an exception.
             if (shutdownRequested)
             {
                 try

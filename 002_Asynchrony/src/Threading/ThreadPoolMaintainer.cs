@@ -52,6 +52,7 @@ namespace Asynchrony.Threading
 		protected sealed override void DestroyImmediately()
 		{
 			this.timer.Dispose();
+			this.signal.Dispose();
 		}
 
         /// <summary> 
@@ -118,50 +119,53 @@ namespace Asynchrony.Threading
         // Invokes the maintaining routine.
         private void HandleTimeout(object state)
         {
-			// No lock is taken because the timer is one-shot and re-armed only after Maintain
-			// returns, so only one callback runs at a time.
-			if (initial)
+			// RequestMaintaining can fire the timer while Maintain runs, so callbacks take turns on
+			// the lock.
+			lock (timer)
 			{
-				// Processing begun.
-				initial = false;
-				BeginProcessing();
-			}
+				if (initial)
+				{
+					// Processing begun.
+					initial = false;
+					BeginProcessing();
+				}
 
-			TimeSpan timeout;
+				TimeSpan timeout;
 
-			try
-			{
-				// Invokes maintaining.
-				timeout = Maintain();
-			}
-			catch (Exception ex)
-			{
-				// Maintainer occured exception.
 				try
 				{
-					if (!ProcessMaintainerException(ex))
-					{
-						InformShutdownCompletion();// Shutdown.
-						return;
-					}
+					// Invokes maintaining.
+					timeout = Maintain();
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
-					Console.WriteLine("{2}.ProcessMaintainerException Occurs An Exception: {0}\nOriginal Exception: {1}", ex2, ex, WorkerName);
-				}
+					// Maintainer occured exception.
+					try
+					{
+						if (!ProcessMaintainerException(ex))
+						{
+							InformShutdownCompletion();// Shutdown.
+							return;
+						}
+					}
+					catch (Exception ex2)
+					{
+						Console.WriteLine("{2}.ProcessMaintainerException Occurs An Exception: {0}\nOriginal Exception: {1}", ex2, ex, WorkerName);
+					}
 				
-				// After a handled exception, the next run happens in 60 seconds.
-				timeout = TimeSpan.FromSeconds(60);// Default timeout.
+					// After a handled exception, the next run happens in 60 seconds.
+					timeout = TimeSpan.FromSeconds(60);// Default timeout.
+				}
+
+
+				// Force nontimeout.
+				if (timeout <= TimeSpan.Zero)
+					timeout = TimeSpan.Zero;
+
+
+				// Wait timeout.
+				SetTimer(timeout);
 			}
-
-
-			// Force nontimeout.
-			if (timeout <= TimeSpan.Zero)
-				timeout = TimeSpan.Zero;
-
-
-			// Wait timeout.
-			SetTimer(timeout);
         }
 		
 		/// <summary>

@@ -388,7 +388,8 @@ namespace Asynchrony.Workers
 		protected void InformShutdownCompletion()
 		{
 			// Moves the state to ShutdownBegin when a derived worker finishes on its own without
-			// ShutdownAsync. OnFinished runs only in that case.
+			// ShutdownAsync. OnFinished runs only in that case, and the sub workers are shut down
+			// here, since a later ShutdownAsync does nothing.
 			if (Interlocked.CompareExchange(ref state, ShutdownBegin, StartOff) == StartOff)
 			{
 				try
@@ -396,6 +397,15 @@ namespace Asynchrony.Workers
 					OnFinished();
 				}
 				catch (Exception) { /* Ignore */ }
+
+				if (subobjs != null)
+				{
+					foreach (AsyncWorker subobj in subobjs)
+					{
+						if (!subobj.IsDestroyed)
+							subobj.ShutdownAsync();
+					}
+				}
 			}
 
 			// Only one thread can execute the following code. 

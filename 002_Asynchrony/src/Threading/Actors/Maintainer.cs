@@ -27,6 +27,7 @@ namespace Asynchrony.Threading.Actors
 		/// </summary> 
 		protected sealed override void DestroyImmediately()
 		{
+			signal.Dispose();
 		}
 
 		/// <summary> 
@@ -51,7 +52,7 @@ namespace Asynchrony.Threading.Actors
 		protected override sealed void Engage()
 		{
 			// The first Maintain happens after one second. A null result from Maintain keeps the
-			// previous interval.
+			// previous interval, and a negative one maintains again at once.
 			TimeSpan timeout = TimeSpan.FromSeconds(1);
 
 			for(;;)
@@ -70,7 +71,7 @@ namespace Asynchrony.Threading.Actors
 				{
 					TimeSpan? ts = this.Maintain();
 					if (ts != null)
-						timeout = ts.Value;
+						timeout = ts.Value < TimeSpan.Zero ? TimeSpan.Zero : ts.Value;
 				}
 				catch (Exception ex)
 				{
