@@ -96,13 +96,13 @@ namespace Ixrodor.DataFlow.Measures
 
                 double pos2 = this.p1[bestI].position;
 
-                // Only the particle nearest the sample gains weight. Each term is 1/(d²+1)/N, so a
-                // particle at distance 0 adds 1/N and one at distance 1 adds 1/(2N).
+                // Each particle gains 1/(d²+1)/N, d being its distance to the particle nearest the
+                // sample, so a particle at distance 0 adds 1/N and one at distance 1 adds 1/(2N).
                 for (int i = 0; i < this.p1.Length; i++)
                 {
                     double d = Math.Abs(this.p1[i].position - pos2);
 
-                    this.p1[bestI].accuracy += 1 / (d * d + 1) / this.p1.Length;
+                    this.p1[i].accuracy += 1 / (d * d + 1) / this.p1.Length;
                 }
 
                 DateTime now = Chronos.UtcNow;
@@ -128,8 +128,9 @@ namespace Ixrodor.DataFlow.Measures
                     this.p1[i].accuracy *= adj;
                 }
 
-                // Builds cumulative weights for resampling. sort[0] is never written and stays 0.
-                // With equal weights of 0.01, sort[i] is 0.01 * i, ending at 0.99.
+                // Builds cumulative weights for resampling: sort[i] sums the weights of particles 0
+                // to i. With equal weights of 0.01, sort[i] is 0.01 * (i + 1), ending at 1.
+                this.sort[0] = this.p1[0].accuracy;
                 for (int i = 1; i < this.p1.Length; i++)
                 {
                     this.sort[i] = this.sort[i - 1] + this.p1[i].accuracy;
