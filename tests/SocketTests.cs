@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -109,6 +110,60 @@ public class SocketTests
 		server.Close("bye");
 		Assert.Equal("bye", closedInfo);
 		server.Dispose();
+		client.CloseAndDispose(null);
+	}
+
+	[Theory]
+	[InlineData("Threading")]
+	[InlineData("AsynchronousIo")]
+	[InlineData("IoCompletionPorts")]
+	public void SizedReceiveEndsShortWhenThePeerCloses(string model)
+	{
+		var (server, client) = Connect(model);
+		var sized = Receive(server, 10);
+		Send(client, new byte[] { 1, 2, 3, 4 });
+		client.CloseAndDispose(null);
+		Assert.Equal(new byte[] { 1, 2, 3, 4 }, Await(sized));
+		server.CloseAndDispose(null);
+	}
+
+	// Connects a client made in a frame of its own, so that it can be collected once connected.
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	static WeakReference ConnectDropped(IPEndPoint endpoint, TaskCompletionSource<AsyncStreamSocket> connected)
+	{
+		var client = new IocpClientSocket();
+		client.ConnectAsync(endpoint, (s, error, stream, state) => connected.SetResult(stream), null);
+		return new WeakReference(client);
+	}
+
+	[Fact]
+	public void IocpStreamOutlivesItsDroppedClient()
+	{
+		var server = new IocpServerSocket();
+		var endpoint = FreeEndPoint();
+		server.Bind(endpoint);
+		server.Listen();
+		var accepted = new TaskCompletionSource<AsyncStreamSocket>();
+		server.AcceptAsync((s, error, stream, state) => accepted.SetResult(stream), null);
+		var connected = new TaskCompletionSource<AsyncStreamSocket>();
+		var client = ConnectDropped(endpoint, connected);
+		var stream = Await(connected);
+		Assert.True(SpinWait.SpinUntil(() => { GC.Collect(); GC.WaitForPendingFinalizers(); return !client.IsAlive; }, Wait));
+
+		var received = Receive(Await(accepted));
+		Send(stream, new byte[] { 1, 2 });
+		Assert.Equal(new byte[] { 1, 2 }, Await(received));
+		server.CloseAndDispose(null);
+		stream.CloseAndDispose(null);
+	}
+
+	[Fact]
+	public void DisposingAnOpenStreamClosesTheConnection()
+	{
+		var (server, client) = Connect("AsynchronousIo");
+		var received = Receive(client);
+		server.Dispose();
+		Assert.Empty(Await(received));
 		client.CloseAndDispose(null);
 	}
 

@@ -215,8 +215,8 @@ namespace Asynchrony.Net.Sockets
 
 		protected override void DisposeImpl()
 		{
-			// Only a Closed socket is disposed here; an Open or Detached one keeps its Socket.
-			if (CompareExchangeState(State.Disposed, State.Closed))
+			// An Open or Closed socket is disposed here; a Detached one belongs to another owner.
+			if (CompareExchangeState(State.Disposed, State.Closed) || CompareExchangeState(State.Disposed, State.Open))
 			{
 				socket.DisposeWithoutException();
 			}

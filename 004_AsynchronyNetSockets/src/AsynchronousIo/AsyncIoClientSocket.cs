@@ -30,8 +30,8 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo
             // The endpoint is taken and cleared atomically so each prepared connect is used once.
             var target = Exchange(ref args.EndPoint, null);
             var result = socket.BeginConnect(target, ConnectCallback, args);
-            // A synchronous completion does not run the callback path here, so the result is
-            // stored and completion is requested directly.
+            // On a synchronous completion the callback returns at once, so the result is stored
+            // and completion is requested directly.
             if (result.CompletedSynchronously) {
                 args.Result = result;
                 args.Error = SocketError.Success;
@@ -45,6 +45,9 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo
 
         private static void HandleConnect(IAsyncResult ar)
         {
+            // A synchronous completion is completed by the caller after NeedCompletion.
+            if (ar.CompletedSynchronously)
+                return;
             var token = (AsyncIoSocketToken<AsyncIoClientSocket, AsyncSocketConnected>)ar.AsyncState;
             var s = token.Socket;
             token.Error = SocketError.Success;

@@ -17,8 +17,8 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
         private static readonly AsyncCallback AcceptCallback = new AsyncCallback(AsyncIoServerSocket.HandleAccept);
 
         /// <summary>
-        /// If BeginAccept finished inline, the callback still runs but asserts it was asynchronous,
-        /// so the result is stored here and the caller is told to complete it itself.
+        /// If BeginAccept finished inline, the callback still runs but returns at once, so the
+        /// result is stored here and the caller is told to complete it itself.
         /// </summary>
         protected override AsyncResult InitiateAsyncAcceptImpl(object context) {
             Debug.Assert(context == null);
@@ -34,12 +34,13 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
         }
 
         /// <summary>
-        /// Runs only for accepts that completed asynchronously; synchronous ones are handled in
+        /// Completes only accepts that completed asynchronously; synchronous ones are handled in
         /// InitiateAsyncAcceptImpl.
         /// </summary>
         private static void HandleAccept(IAsyncResult ar) {
             Debug.Assert(ar != null);
-            Debug.Assert(ar.CompletedSynchronously == false);
+            if(ar.CompletedSynchronously)
+                return;
             AsyncIoServerSocket socket = ((AsyncIoSocketToken<AsyncIoServerSocket, AsyncSocketAccepted>)ar.AsyncState)?.Socket;
 
             socket.args.Error = SocketError.Success;

@@ -43,12 +43,13 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
         }
 
         /// <summary>
-        /// Reached only on asynchronous completion; a synchronous one is completed by the caller
+        /// Completes only an asynchronous completion; a synchronous one is completed by the caller
         /// after NeedCompletion.
         /// </summary>
         private static void HandleDisconnect(IAsyncResult ar) {
             Debug.Assert(ar != null);
-            Debug.Assert(ar.CompletedSynchronously == false);
+            if(ar.CompletedSynchronously)
+                return;
             AsyncIoStreamSocket socket = ((AsyncIoSocketToken<AsyncIoStreamSocket, AsyncSocketDisconnected>)ar.AsyncState)?.Socket;
 
             socket.d_args.Error = SocketError.Success;
@@ -102,11 +103,11 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
             // TransferredSize is 0 after PrepareReceiveAsyncImpl.
             int expected = args.ExpectedSize >= 0 ? args.ExpectedSize : this.buf.Length;
             int current = args.TransferredSize;
-            // The out error carries a failure detected while starting the receive, and it is
-            // reported once the receive is completed.
+            // The out error carries a failure detected while starting the receive, which gives no
+            // result, and it is reported once the receive is completed.
             IAsyncResult iar = this.socket.BeginReceive(this.buf, current, expected - current,
                 SocketFlags.None, out error, AsyncIoStreamSocket.RecvCallback, args);
-            if(iar.CompletedSynchronously) {
+            if(iar == null || iar.CompletedSynchronously) {
                 args.Result = iar;
                 args.Error = error;
                 return AsyncResult.NeedCompletion;
@@ -117,7 +118,8 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
 
         private static void HandleRecv(IAsyncResult ar) {
             Debug.Assert(ar != null);
-            Debug.Assert(ar.CompletedSynchronously == false);
+            if(ar.CompletedSynchronously)
+                return;
             AsyncIoStreamSocket socket = ((AsyncIoSocketToken<AsyncIoStreamSocket, AsyncSocketReceived>)ar.AsyncState)?.Socket;
 
             socket.r_args.Error = SocketError.Success;
@@ -135,15 +137,15 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
             SocketError error = args.Error;
             byte[] buffer = this.buf;
             try {
-                int count = this.socket.EndReceive(iar);
+                int count = iar == null ? 0 : this.socket.EndReceive(iar);
                 if(error == SocketError.Success) {
-                    // A count of 0 means the peer closed the connection. For a sized receive the
-                    // remainder stays positive and another receive is issued.
+                    // A count of 0 means the peer closed the connection, so a sized receive ends
+                    // short instead of issuing another receive.
                     args.TransferredSize += count;
-                    if(args.ExpectedSize > 0) {
+                    if(args.ExpectedSize > 0 && count > 0) {
                         int reminder = args.ExpectedSize - args.TransferredSize;
                         // Returns the continuation's result, so the handler is called only when
-                        // the expected size is reached or an error occurs.
+                        // the expected size is reached, the peer closes or an error occurs.
                         if(reminder > 0)
                             return this.ContinueAsyncReceive(state);
                     }
@@ -203,7 +205,9 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
                     AsyncIoStreamSocket.SendCallback, args);
             }
 
-            if(iar.CompletedSynchronously) {
+            // A failure detected while starting the send gives no result; it is reported once the
+            // send is completed.
+            if(iar == null || iar.CompletedSynchronously) {
                 args.Result = iar;
                 args.Error = error;
                 return AsyncResult.NeedCompletion;
@@ -214,7 +218,8 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
 
         private static void HandleSend(IAsyncResult ar) {
             Debug.Assert(ar != null);
-            Debug.Assert(ar.CompletedSynchronously == false);
+            if(ar.CompletedSynchronously)
+                return;
             AsyncIoStreamSocket socket = ((AsyncIoSocketToken<AsyncIoStreamSocket, AsyncSocketSent>)ar.AsyncState).Socket;
 
             socket.s_args.Error = SocketError.Success;
@@ -230,7 +235,7 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
             args.Clear();
 
             try {
-                int count = this.socket.EndSend(iar);
+                int count = iar == null ? 0 : this.socket.EndSend(iar);
                 args.TransferredSize += count;
             }
             catch(SocketException e) {

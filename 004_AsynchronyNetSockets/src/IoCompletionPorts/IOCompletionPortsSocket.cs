@@ -120,6 +120,8 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
         try
         {
           accepting = new IocpStreamSocket(handle, endpoint);
+          // The stream socket owns the connected socket now, so disposing this client leaves it.
+          Detach();
         }
         catch
         {
@@ -259,6 +261,7 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
         catch
         {
           error = SocketError.SocketError;
+          handle.DisposeWithoutException();
         }
       }
 

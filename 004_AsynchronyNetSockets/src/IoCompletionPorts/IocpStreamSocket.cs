@@ -236,7 +236,8 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
             if (e.ExpectedSize <= 0)
                 return AsyncResult.Fin;
             int remain = e.ExpectedSize - e.TransferredSize;
-            if (remain == 0)
+            // A zero-byte completion means the peer closed, so a sized receive ends short.
+            if (remain == 0 || e.BytesTransferred == 0)
                 return AsyncResult.Fin;
             // A failure while restarting the receive is reported to the handler as a socket error
             // instead of escaping the completion thread.

@@ -82,6 +82,7 @@ namespace Asynchrony.Net.Sockets.Threading
 
       if (!socket.IsBound)
       {
+        Thread.VolatileWrite(ref accepting, 0);
         throw new InvalidOperationException();
       }
 
@@ -101,6 +102,7 @@ namespace Asynchrony.Net.Sockets.Threading
         catch
         {
           accepted_error = SocketError.SocketError;
+          accepted_socket.DisposeWithoutException();
         }
       }
       handler(this, accepted_error, accept, state);

@@ -144,6 +144,7 @@ namespace Asynchrony.Net.Sockets.Threading
         }
         if (!owner.socket.Connected)
         {
+          Thread.VolatileWrite(ref receiving, 0);
           throw new SocketException((int)SocketError.NotConnected);
         }
 
@@ -271,6 +272,7 @@ namespace Asynchrony.Net.Sockets.Threading
 
         if (!owner.socket.Connected)
         {
+          Thread.VolatileWrite(ref sending, 0);
           throw new SocketException((int)SocketError.NotConnected);
         }
 
