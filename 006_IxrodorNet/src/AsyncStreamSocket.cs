@@ -384,6 +384,8 @@ namespace Ixrodor.Net
 								return;
 							}
 							catch (Exception) {
+								// Reported as a failure, so the socket is closed below.
+								error = SocketError.SocketError;
 							}
 						}
 					}
@@ -422,11 +424,10 @@ namespace Ixrodor.Net
 		/// </summary>
 		public int SendSynchronously(byte[] data, int index, int size, bool nodelay)
 		{
-			if (nodelay) {
+			if (!nodelay) {
 				return SendSynchronously(data, index, size);
 			}
-			// The nodelay flag is inverted here: true sends with the current setting, false forces
-			// NoDelay on for this call only.
+			// false sends with the current setting; true forces NoDelay on for this call only.
 			socket.NoDelay = true;
 			try {
 				return SendSynchronously(data, index, size);
