@@ -28,7 +28,7 @@ namespace Asynchrony.Workers
 		private const int StartOff = 0;
 		private const int ShutdownBegin = 1;
 		private const int ShutdownFinished = 2;
-		private const int DestructionTwice = 3;
+		private const int Destroyed = 3;
 		
 		/// <summary>
 		/// Gets the name of the worker.
@@ -64,7 +64,7 @@ namespace Asynchrony.Workers
 		{
 			get
 			{
-				return Thread.VolatileRead(ref state) >= DestructionTwice;
+				return Thread.VolatileRead(ref state) >= Destroyed;
 			}
 		}
 
@@ -149,7 +149,7 @@ namespace Asynchrony.Workers
 		{
 			// Exchange makes Destroy run once even when it is called from several paths, such as
 			// Start failure, StartOrDestroy and DecrementTaskCount.
-			if (Interlocked.Exchange(ref state, DestructionTwice) != DestructionTwice)
+			if (Interlocked.Exchange(ref state, Destroyed) != Destroyed)
 			{
 				if (subobjs != null)
 				{
