@@ -7,7 +7,7 @@ namespace Asynchrony.Net.Sockets
 	/// <summary>
 	///   Represents an asynchronous client socket.
 	/// </summary>
-	public abstract class AsyncClientSocket : Sockets.AsyncSocket
+	public abstract class AsyncClientSocket : AsyncSocket
 	{
 		#region AsyncConnect
 

@@ -8,7 +8,7 @@ namespace Asynchrony.Net.Sockets
 	/// <summary>
 	///   Represents an asynchronous server socket.
 	/// </summary>
-	public abstract class AsyncServerSocket : Sockets.AsyncSocket
+	public abstract class AsyncServerSocket : AsyncSocket
 	{
 		#region AsyncAccept
 

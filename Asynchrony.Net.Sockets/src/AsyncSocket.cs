@@ -160,7 +160,7 @@ namespace Asynchrony.Net.Sockets
 				// The handler and context are taken out before the semaphore is released, so a new
 				// operation started inside the handler cannot have them overwritten.
 				var handler = Exchange(ref userHandler, default(THandler));
-				var context = Exchange(ref userContext, (object)null);
+				var context = Exchange(ref userContext, null);
 
 				// Released before the user handler runs so the handler can start the next
 				// operation.
@@ -398,9 +398,8 @@ namespace Asynchrony.Net.Sockets
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		bool CompareExchangeState(State value, State comparand, out State presented)
 		{
-			int orig;
-			presented = (State)(orig = Interlocked.CompareExchange(ref state, (int)value, (int)comparand));
-			return (State)orig == comparand;
+			presented = (State)Interlocked.CompareExchange(ref state, (int)value, (int)comparand);
+			return presented == comparand;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

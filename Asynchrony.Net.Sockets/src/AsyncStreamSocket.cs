@@ -247,8 +247,7 @@ namespace Asynchrony.Net.Sockets {
                 return returns;
             }
 
-            NetworkStream temporaryReference = new NetworkStream(socket, FileAccess.Write, ownsSocket: false);
-            CompareExchange(ref stream, temporaryReference, null);
+            CompareExchange(ref stream, new NetworkStream(socket, FileAccess.Write, ownsSocket: false), null);
 
             // Reads the field again so that every caller configures and returns the published
             // instance.

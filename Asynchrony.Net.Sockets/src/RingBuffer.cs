@@ -93,7 +93,7 @@ namespace Asynchrony.Net.Sockets {
             return true;
         }
 
-        public bool Enqueue(T value, int timeout = -1) {
+        public bool Enqueue(T value, int timeout = Timeout.Infinite) {
             // enqueue will succeed immediately
             if (TryEnqueue(value)) {
                 return true;
@@ -180,7 +180,7 @@ namespace Asynchrony.Net.Sockets {
             return true;
         }
 
-        public T Dequeue(int timeout = -1) {
+        public T Dequeue(int timeout = Timeout.Infinite) {
             T returns = default;
 
             if (!TryDequeue(ref returns, timeout)) {

@@ -12,7 +12,7 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
         /// <summary>
         /// Default receive buffer, replaced by AssignBuffer.
         /// </summary>
-        private byte[] buf = new byte[1460];
+        private byte[] buf = new byte[RECV_BUFFER_SIZE];
 
         public AsyncIoStreamSocket(Socket connectedSocket, EndPoint remote) : base(connectedSocket, remote) {
             this.d_args = new AsyncIoSocketToken<AsyncIoStreamSocket, AsyncSocketDisconnected>(this);
@@ -143,10 +143,10 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
                     // short instead of issuing another receive.
                     args.TransferredSize += count;
                     if(args.ExpectedSize > 0 && count > 0) {
-                        int reminder = args.ExpectedSize - args.TransferredSize;
+                        int remainder = args.ExpectedSize - args.TransferredSize;
                         // Returns the continuation's result, so the handler is called only when
                         // the expected size is reached, the peer closes or an error occurs.
-                        if(reminder > 0)
+                        if(remainder > 0)
                             return this.ContinueAsyncReceive(state);
                     }
                 }
@@ -183,8 +183,7 @@ namespace Asynchrony.Net.Sockets.AsynchronousIo {
             if(bufferList == null)
                 throw new ArgumentNullException();
 
-            AsyncIoSocketToken<AsyncIoStreamSocket, AsyncSocketSent> args = this.s_args;
-            args.BufferList = bufferList;
+            this.s_args.BufferList = bufferList;
         }
 
         protected override AsyncResult InitiateAsyncSendImpl(object context) {

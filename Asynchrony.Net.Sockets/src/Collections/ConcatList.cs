@@ -70,8 +70,7 @@ namespace Asynchrony.Net.Sockets.Collections
 
         public void CopyTo(T[] array, int arrayIndex)
         {
-            int count = Count;
-            if (count == 0)
+            if (Count == 0)
                 return;
             this.head.CopyTo(array, arrayIndex);
             this.tail.CopyTo(array, arrayIndex + border);
@@ -79,8 +78,7 @@ namespace Asynchrony.Net.Sockets.Collections
 
         public System.Collections.Generic.IEnumerator<T> GetEnumerator()
         {
-            int count = Count;
-            if (count == 0)
+            if (Count == 0)
                 yield break;
             foreach (var segT in head)
                 yield return segT;
@@ -90,8 +88,7 @@ namespace Asynchrony.Net.Sockets.Collections
 
         public int IndexOf(T item)
         {
-            int count = Count;
-            if (count == 0)
+            if (Count == 0)
                 return -1;
             int index = head.IndexOf(item);
             if (index >= 0)

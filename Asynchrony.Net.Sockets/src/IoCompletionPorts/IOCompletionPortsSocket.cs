@@ -66,8 +66,7 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
     /// </summary>
     void IocpSocket.OnCompleted(SocketAsyncEventArgs e)
     {
-      var op = e.LastOperation;
-      if (op == SocketAsyncOperation.Connect && e == c_args)
+      if (e.LastOperation == SocketAsyncOperation.Connect && e == c_args)
       {
         CompleteAsyncConnect();
         return;
@@ -77,20 +76,15 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
     #region Connect
     protected override void PrepareAsyncConnectImpl(EndPoint endpoint)
     {
-      var args = c_args;
-      args.RemoteEndPoint = endpoint;
+      c_args.RemoteEndPoint = endpoint;
     }
 
     protected override AsyncResult InitiateAsyncConnectImpl(object context)
     {
-      var arg = c_args;
-
       // The socket goes on the timeout queue together with the start of the connect. A false
       // return from ConnectAsync means it finished at once, so NeedCompletion asks for the
       // completion step to run directly.
       return ConnectTimeoutQueue.EnqueueAtomically(c_timeout, context, () => {
-        var socket = this.socket;
-
         return socket.ConnectAsync(c_args) ? AsyncResult.Pending : AsyncResult.NeedCompletion;
       });
     }
@@ -215,9 +209,7 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
     // 利用SocketAsyncEventArgs的特性.
     void IocpSocket.OnCompleted(SocketAsyncEventArgs e)
     {
-      var op = e.LastOperation;
-
-      if (op == SocketAsyncOperation.Accept && e == a_args)
+      if (e.LastOperation == SocketAsyncOperation.Accept && e == a_args)
       {
         CompleteAsyncAccept();
         return;
@@ -226,12 +218,10 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
 
     protected override AsyncResult InitiateAsyncAcceptImpl(object context)
     {
-      var args = a_args;
-
       // 给它设定NULL然后socket会让系统分配
-      args.AcceptSocket = null;
+      a_args.AcceptSocket = null;
 
-      if (!socket.AcceptAsync(args))
+      if (!socket.AcceptAsync(a_args))
       {
         return AsyncResult.NeedCompletion;  // NeedCompletion 表示需要模拟接受处理激活回调(CompleteAsyncAccept).
       }

@@ -86,21 +86,19 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
 
         protected override AsyncResult InitiateAsyncDisconnectImpl(object context)
         {
-            var args = this.d_args;
             return DisconnectTimeoutQueue.EnqueueAtomically(
                 this.d_timeout,
                 context,
-                () => socket.DisconnectAsync(args) ? AsyncResult.Pending : AsyncResult.NeedCompletion
+                () => socket.DisconnectAsync(this.d_args) ? AsyncResult.Pending : AsyncResult.NeedCompletion
             );
         }
 
         protected override AsyncResult CompleteAsyncDisconnectImpl(AsyncSocketDisconnected handler, object state)
         {
-            var e = this.d_args;
             DisconnectTimeoutQueue.RemoveAsync(this.d_timeout);
             // A timed-out node takes precedence over the args' own error, because the timeout
             // handler closes the socket and the args would report only the resulting abort.
-            SocketError result = d_timeout.Value.IsTimedOut ? SocketError.TimedOut : e.SocketError;
+            SocketError result = d_timeout.Value.IsTimedOut ? SocketError.TimedOut : d_args.SocketError;
             if (handler != null)
                 handler(this, result, state);
             return AsyncResult.Fin;
@@ -183,11 +181,10 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
                 throw new ArgumentOutOfRangeException("size is less than zero");
             if (sized && size > r_args.Buffer.Length)
                 throw new ArgumentException("buffer is too short");
-            var args = this.r_args;
             // -1 means "take whatever arrives in one completion"; a positive size keeps receiving
             // until exactly that many bytes are collected.
-            args.ExpectedSize = sized ? size : -1;
-            args.TransferredSize = 0;
+            r_args.ExpectedSize = sized ? size : -1;
+            r_args.TransferredSize = 0;
         }
 
         protected override AsyncResult InitiateAsyncReceiveImpl(object context)
@@ -212,9 +209,8 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
 
         protected override AsyncResult CompleteAsyncReceiveImpl(AsyncSocketReceived handler, object state)
         {
-            var e = this.r_args;
             RecvTimeoutQueue.RemoveAsync(this.r_timeout);
-            var result = r_timeout.Value.IsTimedOut ? SocketError.TimedOut : e.SocketError;
+            var result = r_timeout.Value.IsTimedOut ? SocketError.TimedOut : r_args.SocketError;
             // The receive loop may start another receive and return Pending; the handler runs only
             // once the loop ends with Fin.
             var action = ContinueReceiveIfNeeded(ref result, state);
@@ -261,9 +257,8 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
             // straight away.
             e.TransferredSize = 0;
             e.ExpectedSize = -1;
-            var buffer = e.Buffer;
             try {
-                handler(this, result, buffer, received, state);
+                handler(this, result, e.Buffer, received, state);
             } catch (Exception ex) {
                 FireUnhandledException(this, ex);
             }
@@ -288,11 +283,10 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
                 this.sendSize = sendBuffer.Count;
             } else {
                 bufferList = ApplyMaxFragmentCount(bufferList);
-                int totalSize = CalcTotalSize(bufferList);
                 // The single buffer must be cleared before BufferList is assigned.
                 e.SetBuffer(null, 0, 0);
                 e.BufferList = bufferList;
-                this.sendSize = totalSize;
+                this.sendSize = CalcTotalSize(bufferList);
             }
             // Keeps the caller's Nagle setting so CompleteSend can restore it after this batch,
             // including all its split parts.
@@ -326,9 +320,8 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
 
         protected override AsyncResult CompleteAsyncSendImpl(AsyncSocketSent handler, object state)
         {
-            var e = this.s_args;
             SendTimeoutQueue.RemoveAsync(this.s_timeout);
-            var result = s_timeout.Value.IsTimedOut ? SocketError.TimedOut : e.SocketError;
+            var result = s_timeout.Value.IsTimedOut ? SocketError.TimedOut : s_args.SocketError;
             var action = ContinueSendIfNeeded(ref result, state);
             if (action == AsyncResult.Fin)
                 action = CompleteSend(result, handler, state);
@@ -344,7 +337,7 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
             // it for each following part.
             e.TransferredSize += e.BytesTransferred;
             try {
-                return ContinueSendIfNeeded2(state);
+                return ContinuePartialSend(state);
             } catch (SocketException ex) {
                 error = ex.SocketErrorCode;
             } catch (ObjectDisposedException) {
@@ -359,7 +352,7 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
         /// Handles partial sends: first resends the unsent tail of the current part, then starts
         /// the queued remainder, and returns Fin only when both are done.
         /// </summary>
-        private AsyncResult ContinueSendIfNeeded2(object state)
+        private AsyncResult ContinuePartialSend(object state)
         {
             var e = this.s_args;
             int remain = this.sendSize - e.TransferredSize;
@@ -391,7 +384,7 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
                     // Preparing the remainder overwrites savedNoDelay with the current (temporary)
                     // setting, so the caller's original value is put back afterwards.
                     bool saved = this.savedNoDelay;
-                    this.PrepareSendAsyncImpl(rest, (NoDelay));
+                    this.PrepareSendAsyncImpl(rest, NoDelay);
                     this.savedNoDelay = saved;
                     return ContinueAsyncSend(state);
                 } else {
@@ -408,7 +401,7 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
             try {
                 e.BufferList = null;
                 e.SetBuffer(null, 0, 0);
-                NoDelay = (this.savedNoDelay);
+                NoDelay = this.savedNoDelay;
             } catch {
             }
             handler(this, error, state);

@@ -92,8 +92,8 @@ namespace Asynchrony.Net.Sockets.Threading
 
         using (watchdog)
         {
-          // One-shot ten second timer; a period of -1 means it never repeats.
-          watchdog.Change(10000, -1);
+          // One-shot ten second timer; an infinite period means it never repeats.
+          watchdog.Change(10000, Timeout.Infinite);
           try
           {
             raw_socket.Connect(endp);
@@ -101,7 +101,7 @@ namespace Asynchrony.Net.Sockets.Threading
           finally
           {
             // Disarm before the timer is disposed, so a finished connect is not closed afterwards.
-            watchdog.Change(-1, -1);
+            watchdog.Change(Timeout.Infinite, Timeout.Infinite);
           }
         }
       }

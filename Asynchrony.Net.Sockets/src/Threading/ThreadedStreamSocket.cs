@@ -65,10 +65,7 @@ namespace Asynchrony.Net.Sockets.Threading
           if (!signal.WaitOne()) break;
           if (exit) break;
 
-          var size = argSize;
-          var flag = argFlags;
-
-          Recv(size, flag);
+          Recv(argSize, argFlags);
         }
       }
 
@@ -209,12 +206,10 @@ namespace Asynchrony.Net.Sockets.Threading
 
           // no VolatileRead Required. only this thread can update the value.
           var buffers = argBuffers;
-          var flags = argFlags;
-          var nodelay = argNoDelay;
           // Clears the reference, so the worker does not keep the caller's buffers after the send.
           argBuffers = null;
 
-          Send(buffers, flags, nodelay);
+          Send(buffers, argFlags, argNoDelay);
 
           buffers = null;
         }
@@ -309,7 +304,7 @@ namespace Asynchrony.Net.Sockets.Threading
     /// Default receive buffer; AssignBuffer can replace it, and that buffer is what the receive
     /// handler gets.
     /// </summary>
-    private byte[] buf = new byte[1460];
+    private byte[] buf = new byte[RECV_BUFFER_SIZE];
 
     public ThreadedStreamSocket(Socket connectedSocket, EndPoint remote)
       : base(connectedSocket, remote)
@@ -390,13 +385,9 @@ namespace Asynchrony.Net.Sockets.Threading
 
     protected override AsyncResult CompleteAsyncReceiveImpl(AsyncSocketReceived handler, object state)
     {
-      var result = r_result;
-      var iosize = r_iosize;
-      var buf = this.buf;
-
       // Passes the shared buffer itself, so its contents stay valid only until the next receive
       // writes into it.
-      handler(this, result, buf, iosize, state);
+      handler(this, r_result, buf, r_iosize, state);
 
       return AsyncResult.Fin;
     }
@@ -418,10 +409,7 @@ namespace Asynchrony.Net.Sockets.Threading
 
     protected override AsyncResult CompleteAsyncSendImpl(AsyncSocketSent handler, object state)
     {
-      var result = s_result;
-      var iosize = s_iosize;
-
-      handler(this, result, state);
+      handler(this, s_result, state);
 
       return AsyncResult.Fin;
     }
