@@ -151,7 +151,7 @@ namespace Ixrodor.Net
 		/// <summary>
 		/// このソケットの接続先を取得します。
 		/// </summary>
-		public System.Net.EndPoint RemoteEndPoint
+		public EndPoint RemoteEndPoint
 		{
 			get
 			{
@@ -238,8 +238,6 @@ namespace Ixrodor.Net
 		private void CompleteDisconnectAsync(SocketAsyncEventArgs e)
 		{
 			// 完了後に SAEA を破棄する
-			var dont_forget_disposing = e;
-
 			try {
 				var st = (AsyncSocketToken<AsyncStreamSocket, AsyncSocketDisconnected>)e.UserToken;
 				try {
@@ -256,8 +254,8 @@ namespace Ixrodor.Net
 				}
 			}
 			finally {
-				if (dont_forget_disposing != null) {
-					dont_forget_disposing.Dispose();
+				if (e != null) {
+					e.Dispose();
 				}
 			}
 		}
@@ -370,16 +368,15 @@ namespace Ixrodor.Net
 						int expected = st.ExpectedSize - st.TransferredSize;
 						if (expected > 0) {
 							try {
-								var args = r_args;
-								args.SetBuffer(st.TransferredSize, expected);
+								r_args.SetBuffer(st.TransferredSize, expected);
 								st.Handler = handler;
 								st.UserState = state;
-								if (!socket.ReceiveAsync(args)) {
+								if (!socket.ReceiveAsync(r_args)) {
 									st.Handler = null;
 									st.UserState = null;
 									// Synchronous completions recurse; a peer that keeps answering
 									// instantly deepens the stack by one call per read.
-									CompleteReceive(args.SocketError, args.BytesTransferred, args.Buffer, handler, state);
+									CompleteReceive(r_args.SocketError, r_args.BytesTransferred, r_args.Buffer, handler, state);
 								}
 								return;
 							}
@@ -524,9 +521,7 @@ namespace Ixrodor.Net
 				// handler runs only once everything is sent or an error occurs.
 				int expected = size - transferred;
 				if (expected > 0) {
-					byte[] data = s_args.Buffer;
-					int index = s_args.Offset;
-					SendAsync(data, index + transferred, expected, handler, state, noDelay);
+					SendAsync(s_args.Buffer, s_args.Offset + transferred, expected, handler, state, noDelay);
 					return;
 				}
 			}
