@@ -16,20 +16,20 @@ namespace Ixrodor.DataFlow
             // Multiplication binds tighter than XOR, so only the board-name hash is scaled by the
             // FNV prime before the article-name hash is XORed in. Swapping the two names therefore
             // gives a different h1.
-            long h1 = 1099511628211 * FnvUtil64.FNV_1a(articleKey.BoardName) ^ FnvUtil64.FNV_1a(articleKey.Name);
+            long h1 = FnvUtil64.FNV_prime_64 * FnvUtil64.FNV_1a(articleKey.BoardName) ^ FnvUtil64.FNV_1a(articleKey.Name);
             // Seeds the content hash with the 64-bit offset basis. When useNumber is false, the
             // seed is the same for every comment, so identical text under different numbers
             // collides on purpose.
-            long h2 = unchecked(-3750763034362895579 * (useNumber ? c.Number : 1));
+            long h2 = unchecked(FnvUtil64.FNV_offset_basis_64 * (useNumber ? c.Number : 1));
             // Each string is multiplied in before the next is XORed, so both the order of strings
             // and which list they belong to affect h2.
             foreach (var s in c.Body)
             {
-                h2 = h2 * 1099511628211 ^ FnvUtil64.FNV_1a(s);
+                h2 = h2 * FnvUtil64.FNV_prime_64 ^ FnvUtil64.FNV_1a(s);
             }
             foreach (var s in c.Data)
             {
-                h2 = h2 * 1099511628211 ^ FnvUtil64.FNV_1a(s);
+                h2 = h2 * FnvUtil64.FNV_prime_64 ^ FnvUtil64.FNV_1a(s);
             }
             this.h1 = h1;
             this.h2 = h2;

@@ -151,7 +151,7 @@ namespace Ixrodor.DataFlow.Measures
                     index = Math.Max(0, Math.Min(this.p1.Length - 1, index));
                     // Adds uniform jitter in [-1, 1) seconds so resampled copies of one particle
                     // spread out.
-                    double err = (this.rng.NextDouble() * 2 - 1) * 1;
+                    double err = this.rng.NextDouble() * 2 - 1;
                     this.p2[i].position = this.p1[index].position + err;
                     this.p2[i].accuracy = this.p1[index].accuracy;
                 }
