@@ -78,8 +78,8 @@ namespace Ixrodor.TVTest
 		    var lparam = m.LParam;
 		    // Low 16 bits of WParam give the event code and high 16 bits give the status word,
 		    // e.g. 0x01020002 gives event 2 and status 0x0102.
-		    uint msg = (uint)(wparam.ToInt32() & (0xFFFF));
-		    uint param1 = (uint)(wparam.ToInt32() & (int)(~0xFFFF)) >> 16;
+		    uint msg = (uint)(wparam.ToInt32() & 0xFFFF);
+		    uint param1 = (uint)(wparam.ToInt32() & ~0xFFFF) >> 16;
 		    
 		    var evnt = (PluginEvents)msg;
 		    
@@ -98,7 +98,7 @@ namespace Ixrodor.TVTest
 			case PluginEvents.EVENT_CLOSE:
 			case PluginEvents.EVENT_STARTRECORD:
 			case PluginEvents.EVENT_RELAYRECORD:
-				var tsid = lparam.ToInt32() & (0xFFFF);
+				var tsid = lparam.ToInt32() & 0xFFFF;
 				// High 16 bits give the service id.
 				var sid = (int)((uint)lparam.ToInt32() >> 16);
 				// A zero LParam carries no channel, so the previous and current channels stay as
