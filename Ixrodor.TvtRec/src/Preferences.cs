@@ -16,7 +16,7 @@ namespace Ixrodor.TvtRec
     {
         public static bool WriteForbidden = false;
         
-        [XmlElement] public Configuration.TwitterSettings Twitter = new TwitterSettings();
+        [XmlElement] public TwitterSettings Twitter = new TwitterSettings();
         [XmlElement] public NicojkSettings Nicojk = new NicojkSettings();
 
         [XmlAttribute("userid")] public string UserId { get; set; }
