@@ -105,7 +105,7 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
       var endpoint = args.PopRemoteEndPoint();
       args.Clear();
 
-      IocpStreamSocket accepting = null;
+      IocpStreamSocket stream = null;
       if (SocketError.Success == code)
       {
         // At this point the socket handle is binded to the I/O completion port.
@@ -113,7 +113,7 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
         // SocketError.SocketError
         try
         {
-          accepting = new IocpStreamSocket(handle, endpoint);
+          stream = new IocpStreamSocket(handle, endpoint);
           // The stream socket owns the connected socket now, so disposing this client leaves it.
           Detach();
         }
@@ -124,7 +124,7 @@ namespace Asynchrony.Net.Sockets.IoCompletionPorts
           handle.DisposeWithoutException();
         }
       }
-      handler(this, code, accepting, state);
+      handler(this, code, stream, state);
 
       return AsyncResult.Fin;
     }

@@ -133,12 +133,12 @@ namespace Asynchrony.Net.Sockets.Threading
     /// </summary>
     protected override AsyncResult CompleteAsyncConnectImpl(AsyncSocketConnected handler, object state)
     {
-      ThreadedStreamSocket accept = null;
+      ThreadedStreamSocket stream = null;
       if (SocketError.Success == c_error)
       {
         try
         {
-          accept = new ThreadedStreamSocket(c_socket, c_socket.RemoteEndPoint);
+          stream = new ThreadedStreamSocket(c_socket, c_socket.RemoteEndPoint);
           Detach();
         }
         catch
@@ -146,7 +146,7 @@ namespace Asynchrony.Net.Sockets.Threading
           c_error = SocketError.SocketError;
         }
       }
-      handler.Invoke(this, c_error, accept, state);
+      handler.Invoke(this, c_error, stream, state);
 
       return AsyncResult.Fin;
     }
